@@ -52,6 +52,7 @@ namespace HpHwDiagLauncher
                 uwpKeyValue = UwpKey.GetValueNames()
                     .Select(n => { return UwpKey.GetValue(n).ToString(); })
                     .Where(v => v.Contains("AD2F1837.HPPCHardwareDiagnosticsWindows")).FirstOrDefault();
+                UwpKey.Close();
             }
 
             // The legacy check comes first, so when both installs are present ApplicationName

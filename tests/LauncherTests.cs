@@ -161,6 +161,50 @@ namespace HpHwDiagLauncher.Tests
         }
 
         [Fact]
+        public void UninstallRemovesOnlyThePackageInstall()
+        {
+            const string AppsKey = @"Software\RegisteredApplications";
+            bool existed;
+            using (RegistryKey apps = Registry.CurrentUser.OpenSubKey(AppsKey))
+            {
+                existed = apps != null;
+            }
+
+            using (RegistryKey apps = Registry.CurrentUser.CreateSubKey(AppsKey))
+            {
+                apps.SetValue("LauncherTestsPackage", "AD2F1837.HPPCHardwareDiagnosticsWindows");
+                apps.SetValue("LauncherTestsOther", "Other.Application");
+            }
+
+            try
+            {
+                var status = Run("status");
+                Assert.Equal(0, status.Code);
+                Assert.Contains("Appx installer detected.", status.Output);
+
+                Assert.Equal(0, Run("uninstall").Code);
+                Assert.Equal(1, Run("status").Code);
+                using (RegistryKey apps = Registry.CurrentUser.OpenSubKey(AppsKey))
+                {
+                    Assert.Equal("Other.Application", apps.GetValue("LauncherTestsOther"));
+                }
+            }
+            finally
+            {
+                using (RegistryKey apps = Registry.CurrentUser.OpenSubKey(AppsKey, true))
+                {
+                    apps.DeleteValue("LauncherTestsPackage", false);
+                    apps.DeleteValue("LauncherTestsOther", false);
+                }
+
+                if (!existed)
+                {
+                    Registry.CurrentUser.DeleteSubKey(AppsKey);
+                }
+            }
+        }
+
+        [Fact]
         public void LogPrintsEntriesWrittenAfterItStarted()
         {
             Run("install");
