@@ -40,7 +40,7 @@ namespace HpHwDiagLauncher
         {
             // The protocol key counts as a legacy install only when it has subkeys; an empty key
             // left behind does not.
-            RegistryKey hkcrKey = Registry.ClassesRoot.OpenSubKey(CUSTOMPROTOCOLKEY, true);
+            RegistryKey hkcrKey = Registry.ClassesRoot.OpenSubKey(CUSTOMPROTOCOLKEY);
 
             var UwpKey = Registry.CurrentUser.OpenSubKey(@"Software\RegisteredApplications");
             string uwpKeyValue = null;
@@ -57,7 +57,10 @@ namespace HpHwDiagLauncher
 
             // The legacy check comes first, so when both installs are present ApplicationName
             // names the legacy process and uninstall takes the msi path.
-            if (hkcrKey != null && hkcrKey.SubKeyCount > 0)
+            bool legacy = hkcrKey != null && hkcrKey.SubKeyCount > 0;
+            hkcrKey?.Close();
+
+            if (legacy)
             {
                 // ApplicationName is also the process name that ApplicationIsRunning matches, so
                 // it must agree with the executable name of each install type.
@@ -84,6 +87,7 @@ namespace HpHwDiagLauncher
                 Log = EVENTVIEWER_LOG_NAME
             };
             hpDiagsLog.Clear();
+            hpDiagsLog.Dispose();
         }
 
         public bool TryLaunch(string args)
@@ -200,7 +204,7 @@ namespace HpHwDiagLauncher
             try
             {
                 Process process = Process.Start(
-                    new ProcessStartInfo("cmd", "/c start msiexec /x \"{4AB09AE2-1501-4500-ABD3-2DEEEB91BFAA}\"")
+                    new ProcessStartInfo("msiexec", "/x \"{4AB09AE2-1501-4500-ABD3-2DEEEB91BFAA}\"")
                     {
                         UseShellExecute = true,
                         Verb = "runas",
@@ -209,8 +213,6 @@ namespace HpHwDiagLauncher
 
                 process.WaitForExit();
 
-                // The process waited on here is cmd, and it only starts msiexec and returns; the
-                // exit code reflects cmd, not the uninstall.
                 return process.ExitCode == 0;
             }
             catch (Exception)

@@ -158,6 +158,10 @@ namespace HpHwDiagLauncher.Tests
             }
 
             Assert.Equal(0, Run("uninstall").Code);
+
+            // The protocol key without the product behind it: msiexec fails, and so does uninstall.
+            Registry.ClassesRoot.CreateSubKey(@"hpdiags\shell\open\command").Close();
+            Assert.Equal(1, Run("uninstall").Code);
         }
 
         [Fact]
