@@ -250,9 +250,7 @@ namespace HpHwDiagLauncher
 
         private bool ApplicationIsRunning()
         {
-            var localAll = Process.GetProcesses();
-
-            foreach (var p in localAll)
+            foreach (var p in Process.GetProcesses())
             {
                 if (p.ProcessName.Equals(ApplicationName))
                 {
@@ -403,8 +401,7 @@ namespace HpHwDiagLauncher
 
         private void HpDiagsLog_EntryWritten(object sender, EntryWrittenEventArgs e)
         {
-            string msg = e.Entry.Message;
-            Write(string.Format("{0}: {1} - {2}", e.Entry.EntryType, e.Entry.Source, msg));
+            Write(string.Format("{0}: {1} - {2}", e.Entry.EntryType, e.Entry.Source, e.Entry.Message));
             // Signalled once per forwarded entry so a waiting thread can tell that a new log
             // message arrived.
             signal.Set();
