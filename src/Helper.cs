@@ -114,7 +114,7 @@ namespace HpHwDiagLauncher
 
             // The arguments become the path part of a hpdiags: URI, which the shell resolves to
             // whichever application registered the protocol.
-            string exe = string.Format("{0}://{1}", CUSTOMPROTOCOLKEY, args);
+            string uri = string.Format("{0}://{1}", CUSTOMPROTOCOLKEY, args);
 
             try
             {
@@ -122,7 +122,7 @@ namespace HpHwDiagLauncher
                 // empty first quoted argument is the window title that start expects before a
                 // quoted target.
                 Process.Start(
-                    new ProcessStartInfo("cmd", string.Format("/c start \"\" \"{0}\"", exe))
+                    new ProcessStartInfo("cmd", string.Format("/c start \"\" \"{0}\"", uri))
                     {
                         UseShellExecute = true,
                         Verb = "runas",
