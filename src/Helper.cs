@@ -364,7 +364,7 @@ namespace HpHwDiagLauncher
 
             string installer = Path.Combine(GetExecutablePath(), "HPHWDiag_setup.exe");
 
-            if (!System.IO.File.Exists(installer))
+            if (!File.Exists(installer))
             {
                 Write("Error: HPHWDiag_setup.exe missing.");
                 return false;
